@@ -29,7 +29,7 @@ namespace DRARORO.ALM.CredentialManager
                                                                    "Invalid credential store certificate record! Missed required attribute(s).");
 
                     var hashHex = CredentialManagerHelpers.ByteArrayToHexString(hash);
-                    certificates = CertificateHelper.FindCertificatesByHash(hashHex, false);
+                    certificates = ConfigurationHelper.FindCertificatesByHash(hashHex, false);
                 }
                 else
                 {
@@ -42,7 +42,7 @@ namespace DRARORO.ALM.CredentialManager
                     // display order; bytes 01 A2 become "a2 01".
                     var serialHex = CredentialManagerHelpers.ByteArrayReversedToHexString(serial);
                     certificates =
-                        CertificateHelper.FindCertificatesBySerialNumber(serialHex, false);
+                        ConfigurationHelper.FindCertificatesBySerialNumber(serialHex, false);
                 }
                 if (certificates == null || certificates.Count == 0)
                 {

@@ -353,6 +353,11 @@ namespace DRARORO.ALM.CredentialManager.Internal.Helpers
             return FindCertificates(X509FindType.FindBySubjectName, subject, validOnly);
         }
 
+        public static X509Certificate2Collection FindCertificatesByHash(string hash, bool validOnly)
+        {
+            return FindCertificates(X509FindType.FindByThumbprint, hash, validOnly);
+        }
+
         public static X509Certificate2Collection FindCertificatesBySerialNumber(string serialNumber, bool validOnly)
         {
             return FindCertificates(X509FindType.FindBySerialNumber, serialNumber, validOnly);
