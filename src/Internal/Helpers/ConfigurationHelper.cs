@@ -127,11 +127,12 @@ namespace DRARORO.ALM.CredentialManager.Internal.Helpers
 
         /// <summary>
         /// Registry.SetValue creates the key path if needed, and the full path must begin with the
-        /// HKEY_CURRENT_USER root name, which is why it is combined here.
+        /// HKEY_CURRENT_USER root name, which is why it is combined here, with the registry's own
+        /// separator rather than the file system's.
         /// </summary>
         public static void SetValue(string path, string key, object value, RegistryValueKind valueKind)
         {
-            string fullpath = Path.Combine(Registry.CurrentUser.Name, path);
+            string fullpath = Registry.CurrentUser.Name + @"\" + path;
             Microsoft.Win32.Registry.SetValue(fullpath, key, value, valueKind);
         }
 
@@ -368,6 +369,9 @@ namespace DRARORO.ALM.CredentialManager.Internal.Helpers
             // Searches the current user's personal store, "MY". OpenExistingOnly throws if that
             // store does not exist rather than creating it.
             var store = new X509Store("MY", StoreLocation.CurrentUser);
+            // Hash and serial come as hex pairs split by spaces; the search takes the digits alone.
+            if (findType == X509FindType.FindByThumbprint || findType == X509FindType.FindBySerialNumber)
+                findValue = findValue.Replace(" ", string.Empty);
             try
             {
                 store.Open(OpenFlags.OpenExistingOnly);
