@@ -3,6 +3,7 @@ using System.IO;
 using System.Net;
 using System.Security.Cryptography.X509Certificates;
 
+using DRARORO.ALM.CredentialManager.ALMAuthSettings;
 using DRARORO.ALM.CredentialManager.Internal.Helpers;
 using Microsoft.Win32;
 using Xunit;
@@ -15,7 +16,8 @@ namespace DRARORO.ALM.CredentialManager.Tests
     /// </summary>
     public class CertificateTests : IDisposable
     {
-        const string Name = "Tests:Certificate";
+        // The record that AlmAuthenticationSettings.Certificate reads.
+        const string Name = ConfigurationHelper.ALM_AUTH_CERTIFICATE;
 
         readonly X509Certificate2 certificate =
             new X509Certificate2(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "client.cer"));
@@ -50,6 +52,7 @@ namespace DRARORO.ALM.CredentialManager.Tests
                          CredentialManager.GetCertificate(Name, CredentialFlags.TryFindCertificateBySerial).Thumbprint);
             Assert.True(CredentialManager.TryGetCertificate(Name, out var found));
             Assert.Equal(certificate.Thumbprint, found.Thumbprint);
+            Assert.Equal(certificate.Thumbprint, new AlmAuthenticationSettings().Certificate.Thumbprint);
         }
 
         [Fact]

@@ -1,10 +1,7 @@
-using System;
 using System.Net;
-using System.Security.Cryptography.X509Certificates;
 
 using DRARORO.ALM.CredentialManager.Internal.Helpers;
 using DRARORO.ALM.CredentialManager.Settings;
-using Microsoft.Win32;
 using Xunit;
 
 namespace DRARORO.ALM.CredentialManager.Tests
