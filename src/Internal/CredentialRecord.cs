@@ -22,10 +22,11 @@ namespace DRARORO.ALM.CredentialManager.Internal
         public PersistenceType PersistenceType { get; set; }
         public Dictionary<string, byte[]> Attributes { get; } = new Dictionary<string, byte[]>();
 
+        static readonly int attributeSize = Marshal.SizeOf(typeof(NativeCredentialAttribute));
+
         public bool Save()
         {
             byte[] blob = Encoding.Unicode.GetBytes(Password ?? string.Empty);
-            int attributeSize = Marshal.SizeOf(typeof(NativeCredentialAttribute));
             IntPtr blobPtr = Marshal.AllocHGlobal(blob.Length);
             IntPtr attributesPtr = Marshal.AllocHGlobal(attributeSize * Attributes.Count);
             var values = new List<IntPtr>();
@@ -96,7 +97,6 @@ namespace DRARORO.ALM.CredentialManager.Internal
                     : Marshal.PtrToStringUni(credential.CredentialBlob, (int) credential.CredentialBlobSize / 2);
 
                 Attributes.Clear();
-                int attributeSize = Marshal.SizeOf(typeof(NativeCredentialAttribute));
                 for (int i = 0; i < credential.AttributeCount; i++)
                 {
                     var attribute = (NativeCredentialAttribute) Marshal.PtrToStructure(

@@ -5,7 +5,6 @@
  * and keeps each record, by target name and type, in a file of its own under
  * $HOME/.credential-store.
  */
-#include <errno.h>
 #include <stdint.h>
 #include <stdio.h>
 #include <stdlib.h>
@@ -47,17 +46,24 @@ typedef struct {
 #define NO_FIELD 0xFFFFFFFFu
 #define ALIGNED(n) (((n) + 7u) & ~7u)
 
+static size_t wide_length(const WCHAR *text)
+{
+    size_t length = 0;
+    while (text[length])
+        length++;
+    return length;
+}
+
 /* The record's file: the store folder, then the type and the target's UTF-16 units in hex. */
 static char *record_path(const WCHAR *target, DWORD type)
 {
     const char *home = getenv("HOME");
-    size_t length = 0;
+    size_t length;
     char *path, *end;
 
     if (target == NULL || home == NULL)
         return NULL;
-    while (target[length])
-        length++;
+    length = wide_length(target);
     path = malloc(strlen(home) + 32 + 4 * length);
     end = path + sprintf(path, "%s/.credential-store", home);
     mkdir(path, 0700);
@@ -65,14 +71,6 @@ static char *record_path(const WCHAR *target, DWORD type)
     for (size_t i = 0; i < length; i++)
         end += sprintf(end, "%04x", target[i]);
     return path;
-}
-
-static size_t wide_size(const WCHAR *text)
-{
-    size_t length = 0;
-    while (text[length])
-        length++;
-    return (length + 1) * sizeof(WCHAR);
 }
 
 /* A field is its size (NO_FIELD for a null pointer), then its bytes padded to eight. */
@@ -91,7 +89,7 @@ static void write_field(FILE *file, const void *data, DWORD size)
 
 static void write_text(FILE *file, const WCHAR *text)
 {
-    write_field(file, text, text ? wide_size(text) : 0);
+    write_field(file, text, text ? (wide_length(text) + 1) * sizeof(WCHAR) : 0);
 }
 
 static unsigned char *read_field(unsigned char **cursor, unsigned char *end, DWORD *size)
@@ -156,7 +154,6 @@ BOOL CredReadW(const WCHAR *target, DWORD type, DWORD flags, CREDENTIALW **crede
         return 0;
     fseek(file, 0, SEEK_END);
     size = ftell(file);
-    rewind(file);
     if (size < 24 || fseek(file, 8 + 3 * sizeof(DWORD), SEEK_SET) != 0
         || fread(&count, sizeof count, 1, file) != 1) {
         fclose(file);
