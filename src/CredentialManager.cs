@@ -253,7 +253,7 @@ namespace DRARORO.ALM.CredentialManager
 
         private static T GetActiveCredential<T>(string name,
                                                 CredentialFlags flags,
-                                                Func<CredentialRecord, T> convetor)
+                                                Func<CredentialRecord, T> converter)
             where T : class
         {
             using (var cred = new CredentialRecord())
@@ -267,7 +267,7 @@ namespace DRARORO.ALM.CredentialManager
                     return cred.ProcessFault<T>(flags);
                 }
 
-                return convetor(cred);
+                return converter(cred);
             }
         }
 
