@@ -299,12 +299,8 @@ namespace DRARORO.ALM.CredentialManager
             // exceptionType must derive from CredentialException and have a string constructor, or
             // the cast or creation throws instead.
             var exception = (exceptionType == null)
-                ? (CredentialException)Convert.ChangeType(
-                    Activator.CreateInstance(typeof(CredentialException), exceptionMessage),
-                    typeof(CredentialException))
-                : (CredentialException)Convert.ChangeType(
-                    Activator.CreateInstance(exceptionType, exceptionMessage),
-                    exceptionType);
+                ? (CredentialException)Activator.CreateInstance(typeof(CredentialException), exceptionMessage)
+                : (CredentialException)Activator.CreateInstance(exceptionType, exceptionMessage);
 
             throw exception;
         }

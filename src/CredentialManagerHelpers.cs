@@ -18,8 +18,7 @@ namespace DRARORO.ALM.CredentialManager
 
         internal static string ByteArrayToHexString(byte[] ba)
         {
-            var newVal = ba.ToArray();
-            return BitConverter.ToString(newVal).Replace("-", " ").ToLower();
+            return BitConverter.ToString(ba).Replace("-", " ").ToLower();
         }
     }
 }

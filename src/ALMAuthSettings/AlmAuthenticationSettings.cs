@@ -18,11 +18,10 @@ namespace DRARORO.ALM.CredentialManager.ALMAuthSettings
         {
             get
             {
-                var result = EnumHelper.ParseEnum<AlmAuthenticationModes>(
+                return EnumHelper.ParseEnum<AlmAuthenticationModes>(
                     ConfigurationHelper.GetRegStrValue(m_webgateSettingsRegistryPath,
                                                        "IXVEVO:ALM:AuthMode"),
                     AlmAuthenticationModes.ALMCredentials);
-                return result;
             }
         }
 

@@ -39,8 +39,7 @@ namespace DRARORO.ALM.CredentialManager.Settings
 
         public static string ReadProxyUser()
         {
-            string result = ConfigurationReader.GetConfigValue<string>("ProxyAuthUser");
-            return result;
+            return ConfigurationReader.GetConfigValue<string>("ProxyAuthUser");
         }
 
         public static string ReadProxyUserPassword()

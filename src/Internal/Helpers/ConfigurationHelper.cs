@@ -163,8 +163,7 @@ namespace DRARORO.ALM.CredentialManager.Internal.Helpers
                 if (lmKey != null)
                 {
                     // The HKLM lookup returns defaultValue itself when the value is missing.
-                    value = lmKey.GetValue(key, defaultValue);
-                    return value;
+                    return lmKey.GetValue(key, defaultValue);
                 }
             }
 
