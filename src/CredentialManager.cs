@@ -23,7 +23,7 @@ namespace DRARORO.ALM.CredentialManager
                 // TryFindCertificateBySerial switches to the stored serial.
                 if (!flags.HasFlag(CredentialFlags.TryFindCertificateBySerial))
                 {
-                    if (!cred.Attributes.TryGetValue("Hash", out var hash))
+                    if (!cred.Attributes.TryGetValue(ConfigurationHelper.HASH_ATTR_NAME, out var hash))
                         return cred.ProcessFault<X509Certificate2>(flags,
                                                                    typeof(CredentialRecordIsInvalidException),
                                                                    "Invalid credential store certificate record! Missed required attribute(s).");
@@ -33,7 +33,7 @@ namespace DRARORO.ALM.CredentialManager
                 }
                 else
                 {
-                    if (!cred.Attributes.TryGetValue("Serial", out var serial))
+                    if (!cred.Attributes.TryGetValue(ConfigurationHelper.SERIAL_ATTR_NAME, out var serial))
                         return cred.ProcessFault<X509Certificate2>(flags,
                                                                    typeof(CredentialRecordIsInvalidException),
                                                                    "Invalid credential store certificate record! Missed required attribute(s).");
@@ -87,14 +87,14 @@ namespace DRARORO.ALM.CredentialManager
                 // entry.
                 cred.Username = "<Certificate>"; // writing certificate as credential
                 cred.Description = "<Certificate>";
-                cred.Attributes["Hash"] = cert.GetCertHash();
-                cred.Attributes["isEnabled"] = System.BitConverter.GetBytes(true);
+                cred.Attributes[ConfigurationHelper.HASH_ATTR_NAME] = cert.GetCertHash();
+                cred.Attributes[ConfigurationHelper.ENABLE_ATTR_NAME] = System.BitConverter.GetBytes(true);
                 // Serial is stored beside Hash so the record still works with
                 // TryFindCertificateBySerial lookups.
-                cred.Attributes["Serial"] = cert.GetSerialNumber();
-                cred.Attributes["Issuer"] = cert.IssuerName.RawData;
-                cred.Attributes["Version"] = BitConverter.GetBytes(ConfigurationInfo.SupportedCredentialRecordVersion);
-                cred.Attributes["ALMVersion"] = System.Text.Encoding.Unicode.GetBytes(ConfigurationInfo.CurrentALMVersion.ToString());
+                cred.Attributes[ConfigurationHelper.SERIAL_ATTR_NAME] = cert.GetSerialNumber();
+                cred.Attributes[ConfigurationHelper.ISSUER_ATTR_NAME] = cert.IssuerName.RawData;
+                cred.Attributes[ConfigurationHelper.VERSION_ATTR_NAME] = BitConverter.GetBytes(ConfigurationInfo.SupportedCredentialRecordVersion);
+                cred.Attributes[ConfigurationHelper.ALM_VERSION_ATTR_NAME] = System.Text.Encoding.Unicode.GetBytes(ConfigurationInfo.CurrentALMVersion.ToString());
                 // The password field holds the serial number, not a secret.
                 cred.Password = cert.SerialNumber;
 
@@ -134,9 +134,9 @@ namespace DRARORO.ALM.CredentialManager
                 // The domain is kept in TargetAlias and read back from there by GetCredential.
                 cred.TargetAlias = creds.Domain;
                 cred.Password = creds.Password;
-                cred.Attributes["isEnabled"] = System.BitConverter.GetBytes(true);
-                cred.Attributes["Version"] = BitConverter.GetBytes(ConfigurationInfo.SupportedCredentialRecordVersion);
-                cred.Attributes["ALMVersion"] = System.Text.Encoding.Unicode.GetBytes(ConfigurationInfo.CurrentALMVersion.ToString());
+                cred.Attributes[ConfigurationHelper.ENABLE_ATTR_NAME] = System.BitConverter.GetBytes(true);
+                cred.Attributes[ConfigurationHelper.VERSION_ATTR_NAME] = BitConverter.GetBytes(ConfigurationInfo.SupportedCredentialRecordVersion);
+                cred.Attributes[ConfigurationHelper.ALM_VERSION_ATTR_NAME] = System.Text.Encoding.Unicode.GetBytes(ConfigurationInfo.CurrentALMVersion.ToString());
 
                 if (!cred.Save())
                 {
@@ -147,7 +147,7 @@ namespace DRARORO.ALM.CredentialManager
 
         public static X509Certificate2 GetNonInteractiveCertificate()
         {
-            return ConfigurationHelper.GetCertificate("NonInteractiveMode");
+            return ConfigurationHelper.GetCertificate(ConfigurationHelper.NONINTERACTIVE_SETTINGS_SUBPATH);
         }
 
         public static bool TrySetCredential(string name,
@@ -204,7 +204,7 @@ namespace DRARORO.ALM.CredentialManager
                     cred.ProcessFault<object>(flags);
                     return false;
                 }
-                cred.Attributes["isEnabled"] = BitConverter.GetBytes(isEnabled);
+                cred.Attributes[ConfigurationHelper.ENABLE_ATTR_NAME] = BitConverter.GetBytes(isEnabled);
                 if (!cred.Save())
                 {
                     cred.ProcessFault<object>(flags);
@@ -246,7 +246,7 @@ namespace DRARORO.ALM.CredentialManager
         {
             if (flags.HasFlag(CredentialFlags.IgnoreIsEnabledAttribute))
                 return true;
-            if (!cred.Attributes.TryGetValue("isEnabled", out var rawIsEnabled))
+            if (!cred.Attributes.TryGetValue(ConfigurationHelper.ENABLE_ATTR_NAME, out var rawIsEnabled))
                 return true;
             return rawIsEnabled.Length == 0 || rawIsEnabled[0] != 0;
         }

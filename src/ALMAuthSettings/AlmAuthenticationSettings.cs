@@ -8,7 +8,7 @@ namespace DRARORO.ALM.CredentialManager.ALMAuthSettings
     public class AlmAuthenticationSettings
     {
         private string m_webgateSettingsRegistryPath =
-            @"Software\Mercury Interactive\TestDirector\WEB";
+            ConfigurationHelper.WEBGATE_SETTINGS_PATH;
 
         /// <summary>
         /// Read on every access from the registry; a missing or unparsable value yields
@@ -20,7 +20,7 @@ namespace DRARORO.ALM.CredentialManager.ALMAuthSettings
             {
                 return EnumHelper.ParseEnum<AlmAuthenticationModes>(
                     ConfigurationHelper.GetRegStrValue(m_webgateSettingsRegistryPath,
-                                                       "IXVEVO:ALM:AuthMode"),
+                                                       ConfigurationHelper.ALM_AUTH_MODE),
                     AlmAuthenticationModes.ALMCredentials);
             }
         }
@@ -33,7 +33,7 @@ namespace DRARORO.ALM.CredentialManager.ALMAuthSettings
         {
             get
             {
-                if (CredentialManager.TryGetCertificate("IXVEVO:ALM:Certificate", out var result))
+                if (CredentialManager.TryGetCertificate(ConfigurationHelper.ALM_AUTH_CERTIFICATE, out var result))
                 {
                     return result;
                 }
@@ -49,7 +49,7 @@ namespace DRARORO.ALM.CredentialManager.ALMAuthSettings
         {
             get
             {
-                if (CredentialManager.TryGetCredential("IXVEVO:ALM:UsernamePassword", out var result))
+                if (CredentialManager.TryGetCredential(ConfigurationHelper.ALM_AUTH_USERNAME_PASSWORD, out var result))
                 {
                     return result;
                 }

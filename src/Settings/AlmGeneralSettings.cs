@@ -23,34 +23,34 @@ namespace DRARORO.ALM.CredentialManager.Settings
 
         public static AutologonSecurityLevel ReadAutoLogonSecurityLevel()
         {
-            return ConfigurationReader.GetConfigValue("AutoLogonSecurityLevel",
+            return ConfigurationReader.GetConfigValue(ConfigurationHelper.AUTOLOGON_SECURITY_LEVEL,
                                                       AutologonSecurityLevel.Low);
         }
 
         public static string ReadProxyHost()
         {
-            return ConfigurationReader.GetConfigValue<string>("Proxy");
+            return ConfigurationReader.GetConfigValue<string>(ConfigurationHelper.PROXY_URL);
         }
 
         public static int ReadProxyPort()
         {
-            return ConfigurationReader.GetConfigValue<int>("ProxyPort");
+            return ConfigurationReader.GetConfigValue<int>(ConfigurationHelper.PROXY_PORT);
         }
 
         public static string ReadProxyUser()
         {
-            return ConfigurationReader.GetConfigValue<string>("ProxyAuthUser");
+            return ConfigurationReader.GetConfigValue<string>(ConfigurationHelper.PROXY_USER_NAME);
         }
 
         public static string ReadProxyUserPassword()
         {
-            string proxyPasswordHex = ConfigurationReader.GetConfigValue<string>("ProxyAuthPswrd");
+            string proxyPasswordHex = ConfigurationReader.GetConfigValue<string>(ConfigurationHelper.PROXY_USER_PASSWORD);
             return ConfigurationHelper.Deobfuscate(proxyPasswordHex);
         }
 
         public static string ReadProxyDomain()
         {
-            return ConfigurationReader.GetConfigValue<string>("ProxyDomain");
+            return ConfigurationReader.GetConfigValue<string>(ConfigurationHelper.PROXY_USER_DOMAIN);
         }
 
         /// <summary>
@@ -59,7 +59,7 @@ namespace DRARORO.ALM.CredentialManager.Settings
         /// </summary>
         public static NetworkCredential ReadProxyCredentials()
         {
-            return CredentialManager.GetCredential("IXVEVO:ProxyUser", CredentialFlags.DontThrowExceptions);
+            return CredentialManager.GetCredential(ConfigurationHelper.PROXY_CREDENTIAL_NAME, CredentialFlags.DontThrowExceptions);
         }
 
         /// <summary>
@@ -68,10 +68,10 @@ namespace DRARORO.ALM.CredentialManager.Settings
         /// </summary>
         public static NetworkCredential GetWebServerCredentials()
         {
-            var username = ConfigurationReader.GetConfigValue<string>("IISAuthUser");
+            var username = ConfigurationReader.GetConfigValue<string>(ConfigurationHelper.IIS_USER_NAME);
             if (!string.IsNullOrEmpty(username))
             {
-                var passwordHex = ConfigurationReader.GetConfigValue<string>("IISAuthPswrd");
+                var passwordHex = ConfigurationReader.GetConfigValue<string>(ConfigurationHelper.IIS_USER_PASSWORD);
                 var password = ConfigurationHelper.Deobfuscate(passwordHex);
                 return new NetworkCredential(username, password);
             }
@@ -80,7 +80,7 @@ namespace DRARORO.ALM.CredentialManager.Settings
 
         public static string GetWebServerDomain()
         {
-            return ConfigurationReader.GetConfigValue<string>("IISDomain");
+            return ConfigurationReader.GetConfigValue<string>(ConfigurationHelper.IIS_USER_DOMAIN);
         }
 
         /// <summary>
@@ -89,17 +89,17 @@ namespace DRARORO.ALM.CredentialManager.Settings
         /// </summary>
         public static ProxyType ReadProxyType()
         {
-            if (ConfigurationReader.GetConfigValue("UseQTProxy", false))
+            if (ConfigurationReader.GetConfigValue(ConfigurationHelper.USE_PROXY, false))
             {
                 return ProxyType.UseCustomProxy;
             }
 
-            if (ConfigurationReader.GetConfigValue("UseIEProxy", false))
+            if (ConfigurationReader.GetConfigValue(ConfigurationHelper.USE_IE_PROXY, false))
             {
                 return ProxyType.UseSystemProxy;
             }
 
-            if (ConfigurationReader.GetConfigValue("ByPathProxy", false))
+            if (ConfigurationReader.GetConfigValue(ConfigurationHelper.BYPASS_PROXY, false))
             {
                 return ProxyType.BypassProxy;
             }
@@ -136,7 +136,7 @@ namespace DRARORO.ALM.CredentialManager.Settings
             /// </summary>
             internal static T GetConfigValue<T>(string key, T defaultValue = default(T))
             {
-                var rawValue = GetRegistryValue(@"Software\Mercury Interactive\TestDirector\WEB", key);
+                var rawValue = GetRegistryValue(ConfigurationHelper.WEBGATE_SETTINGS_PATH, key);
                 if (rawValue == null)
                 {
                     return defaultValue;
